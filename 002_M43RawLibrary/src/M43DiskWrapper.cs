@@ -1,0 +1,62 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace M43RawLibrary
+{
+    public unsafe partial class M43DiskWrapper : IDisposable
+    {
+        M43RawDisk* _disk;
+        
+        public M43DiskWrapper(String name)
+        {
+            // Raw native storage for the disk object, constructed in place on the next line.
+            M43RawDisk* disk = (M43RawDisk*)M43Native.@new(52u);
+            try
+            {
+                // If allocation failed, _disk stays null and DirectoryNamed returns null.
+                _disk = (disk != null) ? (M43RawDisk *) M43Native.M43DiskCreateWithNameCap(disk, (sbyte*)Marshal.StringToHGlobalAnsi(name).ToPointer()) : null;
+            }
+            catch
+            {
+                // Construction threw, so the raw storage is released before rethrowing.
+                M43Native.delete(disk);
+                throw;
+            }
+        }
+
+        public M43DirectoryWrapper DirectoryNamed(string name)
+        {
+            if (_disk == null) return null;
+
+            M43RawDir* dir;
+            dir = M43Native.M43DiskDirectoryNamed(_disk, (sbyte*)Marshal.StringToHGlobalAnsi(name).ToPointer());
+            if (dir == null)
+            {
+                return null;
+            }
+
+            M43DirectoryWrapper wrappedDir = new M43DirectoryWrapper(dir);
+            return wrappedDir;
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+			// If disposing equals true, dispose all managed
+			// and unmanaged resources.
+			if(disposing)
+			{
+				releaseUnmanagedResources();
+			}
+        }
+
+        #region IDisposable Members
+
+        public void Dispose()
+        {
+            Dispose(true);
+		GC.SuppressFinalize(this);
+        }
+
+        #endregion
+    }
+}
