@@ -240,7 +240,10 @@ namespace IxleTra
                         (string)mo.GetPropertyValue("Model"),
                         (string)mo.GetPropertyValue("InterfaceType"),
                         (string)mo.GetPropertyValue("SerialNumber"));
-                    deviceCombo.Items.Add(item);
+                    if (item.Model.StartsWith("BRIREREL"))
+                    {
+                        deviceCombo.Items.Add(item);
+                    }
                 }
             }
         }

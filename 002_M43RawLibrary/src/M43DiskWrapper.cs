@@ -39,6 +39,28 @@ namespace M43RawLibrary
             return wrappedDir;
         }
 
+        public string[] DirectoryNameList()
+        {
+            if (_disk == null) return new string[0];
+
+            int count = M43Native.M43DiskDirectoryCount(_disk);
+            string[] names = new string[count];
+            for (int i = 0; i < count; i++)
+            {
+                names[i] = Marshal.PtrToStringAnsi((IntPtr)M43Native.M43DiskDirectoryNameAt(_disk, i));
+            }
+            return names;
+        }
+
+        void releaseUnmanagedResources()
+        {
+            if (_disk == null) return;
+
+            M43Native.M43DiskDestroy(_disk);
+            M43Native.delete(_disk);
+            _disk = null;
+        }
+
         protected virtual void Dispose(bool disposing)
         {
 			// If disposing equals true, dispose all managed
