@@ -39,12 +39,12 @@ namespace M43RawLibrary
 
         public static void* malloc(uint size)
         {
-            return Marshal.AllocHGlobal((int)size).ToPointer();
+            return @new(size);
         }
 
         public static void free(void* p)
         {
-            Marshal.FreeHGlobal((IntPtr)p);
+            delete(p);
         }
 
         #endregion

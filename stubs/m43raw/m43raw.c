@@ -49,7 +49,7 @@ static char **listNames(const char *folder, int wantDirs, int *count)
         const char *name = entries[i]->d_name;
         char *path = joinPath(folder, name);
         struct stat st;
-        int keep = name[0] != '.' && stat(path, &st) == 0
+        int keep = strcmp(name, ".") != 0 && strcmp(name, "..") != 0 && stat(path, &st) == 0
             && (wantDirs ? S_ISDIR(st.st_mode) : S_ISREG(st.st_mode) && strcmp(name, FPS_NAME) != 0);
         if (keep)
         {
