@@ -160,7 +160,8 @@ int M43DirFileCount(void *dir)
 {
     int count;
     char *fps = fpsPath(dir);
-    freeNames(listNames(((M43Dir *)dir)->path, 0, &count), count);
+    char **frames = listNames(((M43Dir *)dir)->path, 0, &count);
+    freeNames(frames, count);
     if (fps != NULL)
     {
         free(fps);
