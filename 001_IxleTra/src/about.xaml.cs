@@ -103,7 +103,12 @@ namespace IxleTra
                     // check for the redirect http status codes.
                     if ((int)response.StatusCode >= 300 && (int)response.StatusCode <= 399)
                     {
-                        newUrl = response.Headers["Location"];
+                        // a relative Location stands beside the request's address; only http and https are followed
+                        if (Uri.TryCreate(req.RequestUri, response.Headers["Location"], out Uri location)
+                            && (location.Scheme == Uri.UriSchemeHttp || location.Scheme == Uri.UriSchemeHttps))
+                        {
+                            newUrl = location.AbsoluteUri;
+                        }
                         Console.WriteLine("Redirect to {0}", newUrl);
                         response.Close();
                     }
@@ -187,6 +192,10 @@ namespace IxleTra
             var localMinorCode = Convert.ToInt32(localArr[1]);
             var serverVerCode = Convert.ToInt32(serverArr[0]);
             var serverMinorCode = Convert.ToInt32(serverArr[1]);
+            localR = localArr.Length > 2 ? Convert.ToInt32(localArr[2]) : 0;
+            localG = localArr.Length > 3 ? Convert.ToInt32(localArr[3]) : 0;
+            serverR = serverArr.Length > 2 ? Convert.ToInt32(serverArr[2]) : 0;
+            serverG = serverArr.Length > 3 ? Convert.ToInt32(serverArr[3]) : 0;
 
             if (serverVerCode != localVerCode)
             {
@@ -198,17 +207,17 @@ namespace IxleTra
                 return serverMinorCode - localMinorCode;
             }
 
-            if (serverR < localR)
+            if (serverR != localR)
             {
                 return serverR - localR;
             }
 
-            if (serverG < localG)
+            if (serverG != localG)
             {
                 return serverG - localG;
             }
 
-            if (serverB < localB)
+            if (serverB != localB)
             {
                 return serverB - localB;
             }
@@ -247,10 +256,14 @@ namespace IxleTra
 
         private void NewVersionLink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            // open the hyperlink
+            // open the hyperlink, only when it is an http or https address
             try
             {
-                Process.Start(_upgradeInfo.Url);
+                if (Uri.TryCreate(_upgradeInfo.Url, UriKind.Absolute, out Uri uri)
+                    && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                {
+                    Process.Start(uri.AbsoluteUri);
+                }
             }
             catch
             {

@@ -254,8 +254,12 @@ namespace IxleTra
             {
                 if (item.DeviceID == drive)
                 {
+                    // during an export the combo is disabled, so its selection is the disk being exported
+                    if (item == deviceCombo.SelectedItem)
+                    {
+                        _exportWorker.CancelAsync();
+                    }
                     deviceCombo.Items.Remove(item);
-                    _exportWorker.CancelAsync();
                     try
                     {
                         _diskDict.Remove(drive);
@@ -317,9 +321,10 @@ namespace IxleTra
                     {
                         continue;
                     }
-                    var f = File.Open(filePath, FileMode.OpenOrCreate);
-                    f.Write(data, 0, data.Count());
-                    f.Close();
+                    using (var f = File.Open(filePath, FileMode.OpenOrCreate))
+                    {
+                        f.Write(data, 0, data.Count());
+                    }
                     var progressPercentage = (pec*max + k) *100/ (max * pecents);
                     try
                     {

@@ -29,7 +29,9 @@ namespace M43RawLibrary
             if (_disk == null) return null;
 
             M43RawDir* dir;
-            dir = M43Native.M43DiskDirectoryNamed(_disk, (sbyte*)Marshal.StringToHGlobalAnsi(name).ToPointer());
+            IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
+            dir = M43Native.M43DiskDirectoryNamed(_disk, (sbyte*)nameAnsi.ToPointer());
+            Marshal.FreeHGlobal(nameAnsi);
             if (dir == null)
             {
                 return null;
