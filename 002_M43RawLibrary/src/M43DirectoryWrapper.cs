@@ -23,20 +23,18 @@ namespace M43RawLibrary
 
         public int fileCount()
         {
-            M43RawDir* dir = _dir;
-            if (dir != null)
+            if (_dir != null)
             {
-                return M43Native.M43DirFileCount(dir);
+                return M43Native.M43DirFileCount(_dir);
             }
             return 0;
         }
 
         public double frameRate()
         {
-            M43RawDir* dir = this._dir;
-            if (dir != null)
+            if (_dir != null)
             {
-                return M43Native.M43DirFrameRate(dir);
+                return M43Native.M43DirFrameRate(_dir);
             }
             return 0;
         }
@@ -45,17 +43,16 @@ namespace M43RawLibrary
         {
             if (_dir == null) return null;
 
-            int size = 0;
             const int bufferSize = 0x2800000;
             // The file is read into a fixed-size native buffer, so a file larger than bufferSize
             // cannot be returned.
-            sbyte *buffer = (sbyte *)M43Native.malloc((uint)bufferSize);
+            sbyte *buffer = (sbyte *)M43Native.malloc(bufferSize);
             if (buffer == null) return null;
-            size = M43Native.M43DirFileDataAt(_dir, buffer, index);
+            int size = M43Native.M43DirFileDataAt(_dir, buffer, index);
             
             // A negative result or one past the buffer marks failure. The buffer is freed on this
-            // path and again after the copy, so it never outlives the call.
-            if (size == -1 || size < 0 || size > bufferSize)
+            // path, or else after the copy, so it never outlives the call.
+            if (size < 0 || size > bufferSize)
             {
                 M43Native.free(buffer);
                 return null;
@@ -63,7 +60,7 @@ namespace M43RawLibrary
 
             var buff = new byte[size];
 
-            System.Runtime.InteropServices.Marshal.Copy((IntPtr)buffer, buff, 0, size);
+            Marshal.Copy((IntPtr)buffer, buff, 0, size);
             M43Native.free(buffer);
 
             return buff;

@@ -14,7 +14,7 @@ namespace M43RawLibrary
             try
             {
                 // If allocation failed, _disk stays null and DirectoryNamed returns null.
-                _disk = (disk != null) ? (M43RawDisk *) M43Native.M43DiskCreateWithNameCap(disk, (sbyte*)Marshal.StringToHGlobalAnsi(name).ToPointer()) : null;
+                _disk = (disk != null) ? M43Native.M43DiskCreateWithNameCap(disk, (sbyte*)Marshal.StringToHGlobalAnsi(name).ToPointer()) : null;
             }
             catch
             {
@@ -28,17 +28,15 @@ namespace M43RawLibrary
         {
             if (_disk == null) return null;
 
-            M43RawDir* dir;
             IntPtr nameAnsi = Marshal.StringToHGlobalAnsi(name);
-            dir = M43Native.M43DiskDirectoryNamed(_disk, (sbyte*)nameAnsi.ToPointer());
+            M43RawDir* dir = M43Native.M43DiskDirectoryNamed(_disk, (sbyte*)nameAnsi.ToPointer());
             Marshal.FreeHGlobal(nameAnsi);
             if (dir == null)
             {
                 return null;
             }
 
-            M43DirectoryWrapper wrappedDir = new M43DirectoryWrapper(dir);
-            return wrappedDir;
+            return new M43DirectoryWrapper(dir);
         }
 
         public string[] DirectoryNameList()
