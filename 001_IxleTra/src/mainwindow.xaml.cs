@@ -110,7 +110,7 @@ namespace IxleTra
         }
         #endregion
 
-        #region Match-relevant methods
+        #region Preparation
         private void PrepareGui()
         {
             exportGrid.Visibility = Visibility.Hidden;
@@ -192,7 +192,7 @@ namespace IxleTra
                 {
                     foreach (PropertyData pdSub in obj.Properties)
                     {
-                        Console.WriteLine("Property Name:{0}, value:{1}", pd.Name.ToString(), pd.ToString());
+                        Console.WriteLine("Property Name:{0}, value:{1}", pd.Name, pd.ToString());
                     }
                     if (obj.Properties.Cast<PropertyData>().Any(pdDataSub => pdDataSub.Name == "InterfaceType" && (pdDataSub.Value.ToString() == "SCSI" || pdDataSub.Value.ToString() == "USB")))
                     {
@@ -200,19 +200,15 @@ namespace IxleTra
                     }
                     if (containsUsb)
                     {
-                        DevicePluggedIn pi = null;
-                        DevicePluggedOut po = null;
                         if (e.NewEvent.ClassPath.ClassName == "__InstanceCreationEvent")
                         {
                             Console.WriteLine("USB was plugged in{0}", obj.Properties["DeviceID"].Value);
-                            pi += OnDevicePluggedIn;
-                            Dispatcher.Invoke(pi, obj.Properties["DeviceID"].Value.ToString());
+                            Dispatcher.Invoke(new DevicePluggedIn(OnDevicePluggedIn), obj.Properties["DeviceID"].Value.ToString());
                         }
                         else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
                         {
                             Console.WriteLine("USB was plugged out{0}", obj.Properties["DeviceID"].Value);
-                            po += OnDevicePluggedOut;
-                            Dispatcher.Invoke(po, obj.Properties["DeviceID"].Value.ToString());
+                            Dispatcher.Invoke(new DevicePluggedOut(OnDevicePluggedOut), obj.Properties["DeviceID"].Value.ToString());
                         }
                     }
                 }
@@ -280,27 +276,27 @@ namespace IxleTra
             var disk = (M43DiskWrapper) ((Dictionary<string, object>) e.Argument)["disk"];
             var folder = (string)((Dictionary<string, object>) e.Argument)["folder"];
             var movieClips = (IList) ((Dictionary<string, object>) e.Argument)["movieClips"];
-            var pecents = movieClips.Count;
-            var pec = 0;
+            var clipCount = movieClips.Count;
+            var clipsDone = 0;
 
             e.Result = folder;
 
             foreach(MovieClip item in movieClips)
             {
-                var p = folder + @"\" + item.Name;
+                var clipPath = folder + @"\" + item.Name;
                 var idx = 1;
-                var s = p;
-                while (Directory.Exists(s))
+                var clipFolder = clipPath;
+                while (Directory.Exists(clipFolder))
                 {
-                    s = p + "_" + idx;
+                    clipFolder = clipPath + "_" + idx;
                     idx++;
                 }
-                if (!IsInsideFolder(folder, s))
+                if (!IsInsideFolder(folder, clipFolder))
                 {
-                    pec++;
+                    clipsDone++;
                     continue;
                 }
-                Directory.CreateDirectory(s);
+                Directory.CreateDirectory(clipFolder);
                 var dir = disk.DirectoryNamed(item.Name);
                 var max = dir.fileCount() - 1;
                 for (var k = 0; k < max; k++)
@@ -316,16 +312,16 @@ namespace IxleTra
                         e.Cancel = true;
                         return;
                     }
-                    var filePath = $"{s}\\{item.Name}_{k:D6}.dng";
-                    if (!IsInsideFolder(s, filePath))
+                    var filePath = $"{clipFolder}\\{item.Name}_{k:D6}.dng";
+                    if (!IsInsideFolder(clipFolder, filePath))
                     {
                         continue;
                     }
                     using (var f = File.Open(filePath, FileMode.OpenOrCreate))
                     {
-                        f.Write(data, 0, data.Count());
+                        f.Write(data, 0, data.Length);
                     }
-                    var progressPercentage = (pec*max + k) *100/ (max * pecents);
+                    var progressPercentage = (clipsDone*max + k) *100/ (max * clipCount);
                     try
                     {
                         worker.ReportProgress(progressPercentage, $"{item.Name} | {k}");
@@ -335,7 +331,7 @@ namespace IxleTra
                     {
                     }
                 }
-                pec++;
+                clipsDone++;
             }
 
         }
@@ -481,9 +477,9 @@ namespace IxleTra
                 _diskDict[devId] = disk; // add to dict
             }
 
-            var array = disk.DirectoryNameList();
+            var names = disk.DirectoryNameList();
             movieClipListView.Items.Clear();
-            foreach (var name in array)
+            foreach (var name in names)
             {
                 var dir = disk.DirectoryNamed(name);
                 movieClipListView.Items.Add(new MovieClip { Name = name, Frames = (uint)(dir.fileCount() - 1), FPS = dir.frameRate() });
