@@ -18,7 +18,7 @@ namespace IxleTra
     /// </summary>
     public partial class About : Window
     {
-        #region Range
+        #region Fields
         #region Constants
 
         private const int WM_NCLBUTTONDOWN = 0xA1;
@@ -150,15 +150,13 @@ namespace IxleTra
                     {
                         var readStream = new StreamReader(receiveStream);
                         var str = readStream.ReadToEnd();
-                        var stream1 = new MemoryStream(Encoding.UTF8.GetBytes(str));
-
-                        using (stream1)
+                        using (var jsonStream = new MemoryStream(Encoding.UTF8.GetBytes(str)))
                         {
                             try
                             {
                                 var ser = new DataContractJsonSerializer(typeof(UpgradeInfo));
 
-                                var info = (UpgradeInfo)ser.ReadObject(stream1);
+                                var info = (UpgradeInfo)ser.ReadObject(jsonStream);
                                 e.Result = info;
 
                             }
@@ -183,23 +181,20 @@ namespace IxleTra
                 return 1;
             }
 
-            int localR = 0, localG = 0, localB = 0, localA = 0;
-            int serverR = 0, serverG = 0, serverB = 0, serverA = 0;
-
             var localArr = localVer.Split('.');
             var serverArr = serverVer.Split('.');
-            var localVerCode = Convert.ToInt32(localArr[0]);
+            var localMajorCode = Convert.ToInt32(localArr[0]);
             var localMinorCode = Convert.ToInt32(localArr[1]);
-            var serverVerCode = Convert.ToInt32(serverArr[0]);
+            var serverMajorCode = Convert.ToInt32(serverArr[0]);
             var serverMinorCode = Convert.ToInt32(serverArr[1]);
-            localR = localArr.Length > 2 ? Convert.ToInt32(localArr[2]) : 0;
-            localG = localArr.Length > 3 ? Convert.ToInt32(localArr[3]) : 0;
-            serverR = serverArr.Length > 2 ? Convert.ToInt32(serverArr[2]) : 0;
-            serverG = serverArr.Length > 3 ? Convert.ToInt32(serverArr[3]) : 0;
+            var localBuildCode = localArr.Length > 2 ? Convert.ToInt32(localArr[2]) : 0;
+            var localRevisionCode = localArr.Length > 3 ? Convert.ToInt32(localArr[3]) : 0;
+            var serverBuildCode = serverArr.Length > 2 ? Convert.ToInt32(serverArr[2]) : 0;
+            var serverRevisionCode = serverArr.Length > 3 ? Convert.ToInt32(serverArr[3]) : 0;
 
-            if (serverVerCode != localVerCode)
+            if (serverMajorCode != localMajorCode)
             {
-                return serverVerCode - localVerCode;
+                return serverMajorCode - localMajorCode;
             }
 
             if (serverMinorCode != localMinorCode)
@@ -207,22 +202,17 @@ namespace IxleTra
                 return serverMinorCode - localMinorCode;
             }
 
-            if (serverR != localR)
+            if (serverBuildCode != localBuildCode)
             {
-                return serverR - localR;
+                return serverBuildCode - localBuildCode;
             }
 
-            if (serverG != localG)
+            if (serverRevisionCode != localRevisionCode)
             {
-                return serverG - localG;
+                return serverRevisionCode - localRevisionCode;
             }
 
-            if (serverB != localB)
-            {
-                return serverB - localB;
-            }
-
-            return (serverA - localA);
+            return 0;
         }
 
         private void HttpWorker_Completed(object sender, RunWorkerCompletedEventArgs e)
