@@ -104,8 +104,7 @@ namespace IxleTra
                     if ((int)response.StatusCode >= 300 && (int)response.StatusCode <= 399)
                     {
                         // a relative Location stands beside the request's address; only http and https are followed
-                        if (Uri.TryCreate(req.RequestUri, response.Headers["Location"], out Uri location)
-                            && (location.Scheme == Uri.UriSchemeHttp || location.Scheme == Uri.UriSchemeHttps))
+                        if (Uri.TryCreate(req.RequestUri, response.Headers["Location"], out Uri location) && IsWebAddress(location))
                         {
                             newUrl = location.AbsoluteUri;
                         }
@@ -118,6 +117,11 @@ namespace IxleTra
             {
             }
             return newUrl;
+        }
+
+        private static bool IsWebAddress(Uri uri)
+        {
+            return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps;
         }
 
         protected void OnVisibleChanged(EventArgs e)
@@ -249,8 +253,7 @@ namespace IxleTra
             // open the hyperlink, only when it is an http or https address
             try
             {
-                if (Uri.TryCreate(_upgradeInfo.Url, UriKind.Absolute, out Uri uri)
-                    && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                if (Uri.TryCreate(_upgradeInfo.Url, UriKind.Absolute, out Uri uri) && IsWebAddress(uri))
                 {
                     Process.Start(uri.AbsoluteUri);
                 }
